@@ -1,0 +1,171 @@
+using App.Dto;
+using App.Services.DeviceComp;
+using Dornerex.CM.Common.Dto;
+using Newtonsoft.Json;
+
+namespace App.Services;
+
+internal static class LocalStoreService
+{
+    private static readonly log4net.ILog _log = log4net.LogManager.GetLogger("LocalStoreService");
+    private static readonly object _locker = new();
+
+    public class LocalStoreData
+    {
+        public int? DeviceStatusId { get; set; }
+        public string? CallbackEndpoint { get; set; }
+        public DeviceLocalSettingsDto DeviceLocalSettings { get; set; }
+        public List<ThresholdDto> Thresholds { get; set; }
+    }
+
+    public static LocalStoreData GetLoacalStore()
+    {
+        lock (_locker)
+        {
+            return ReadLoacalStore();
+        }
+    }
+
+    public static void SaveLoacalStore(LocalStoreData store)
+    {
+        lock (_locker)
+        {
+            WriteLocalStore(store);
+        }
+    }
+
+    public static void SetDeviceStatus(int statusId)
+    {
+        lock (_locker)
+        {
+            var store = ReadLoacalStore();
+            store.DeviceStatusId = statusId;
+            WriteLocalStore(store);
+        }
+    }
+
+    public static void SetBacklightLevel(int displayNumber, int? backlightLevel)
+    {
+        lock (_locker)
+        {
+            var store = ReadLoacalStore();
+            store.DeviceLocalSettings.SetDisplayBacklightLevel(displayNumber, backlightLevel);
+            WriteLocalStore(store);
+        }
+    }
+
+    public static void SeAmbientSensorSettings(AmbientSensorSettingsDto dto)
+    {
+        lock (_locker)
+        {
+            var store = ReadLoacalStore();
+            var displaySettings = store.DeviceLocalSettings.GetDisplaySettings(dto.Number);
+            displaySettings.DMinAmbientLight = dto.DMinAmbientLight;
+            displaySettings.DMaxAmbientLight = dto.DMaxAmbientLight;
+            displaySettings.DMinBacklight = dto.DMinBacklight;
+            displaySettings.DMaxBacklight = dto.DMaxBacklight;
+            displaySettings.DBacklightAutomaticStatus = dto.DBacklightAutomaticStatus;
+            store.DeviceLocalSettings.Displays[dto.Number] = displaySettings;
+            WriteLocalStore(store);
+        }
+    }
+
+    public static void ApplyTurnDisplayOffSettings(TurnDisplayOffSettingsDto dto)
+    {
+        lock (_locker)
+        {
+            var store = ReadLoacalStore();
+            store.DeviceLocalSettings.WdTimeOffFrom = dto.WdTimeOffFrom;
+            store.DeviceLocalSettings.WdTimeOffTo = dto.WdTimeOffTo;
+            store.DeviceLocalSettings.WkndTimeOffFrom = dto.WkndTimeOffFrom;
+            store.DeviceLocalSettings.WkndTimeOffTo = dto.WkndTimeOffTo;
+            store.DeviceLocalSettings.HolTimeOffFrom = dto.HolTimeOffFrom;
+            store.DeviceLocalSettings.HolTimeOffTo = dto.HolTimeOffTo;
+            WriteLocalStore(store);
+        }
+    }
+
+    public static List<ThresholdDto> GetThresholds()
+    {
+        lock (_locker)
+        {
+            var store = GetLoacalStore();
+            return store.Thresholds;
+        }
+    }
+
+    public static void SetThresholds(List<ThresholdDto> thresholds)
+    {
+        lock (_locker)
+        {
+            var store = ReadLoacalStore();
+            store.Thresholds = thresholds;
+            WriteLocalStore(store);
+        }
+    }
+
+    public static void SetCallbackEndpoint(string endpoint)
+    {
+        lock (_locker)
+        {
+            var store = ReadLoacalStore();
+            store.CallbackEndpoint = endpoint;
+            WriteLocalStore(store);
+        }
+    }
+
+    public static string? GetCallbackEndpoint()
+    {
+        lock (_locker)
+        {
+            var store = GetLoacalStore();
+            return store.CallbackEndpoint;
+        }
+    }
+
+    private static LocalStoreData ReadLoacalStore()
+    {
+        string fileContent = "";
+        if (File.Exists(Program.Config.LocalStoreFilePath))
+        {
+            fileContent = File.ReadAllText(Program.Config.LocalStoreFilePath);
+        }
+        var result = !string.IsNullOrEmpty(fileContent) ? JsonConvert.DeserializeObject<LocalStoreData>(fileContent) : null;
+        if (result == null)
+        {
+            result = new LocalStoreData();
+        }
+        if (result.DeviceLocalSettings == null)
+        {
+            result.DeviceLocalSettings = new DeviceLocalSettingsDto();
+        }
+        if (result.Thresholds == null)
+        {
+            result.Thresholds = new List<ThresholdDto>();
+        }
+        return result;
+    }
+
+    private static void WriteLocalStore(LocalStoreData store)
+    {
+        int i = 0;
+        Exception? ex = null;
+        do
+        {
+            i++;
+            try
+            {
+                File.WriteAllText(Program.Config.LocalStoreFilePath, JsonConvert.SerializeObject(store, Formatting.Indented));
+                return;
+            }
+            catch (Exception ex2)
+            {
+                ex = ex2;
+                _log.Error($"WriteLoacalStore [{Program.Config.LocalStoreFilePath}] try {i} failed: {ex2.Message}");
+            }
+            Thread.Sleep(1000);
+        }
+        while (i <= 5);
+        throw new ApplicationException($"Write local store [{Program.Config.LocalStoreFilePath}] file failed: {ex?.Message}");
+    }
+}

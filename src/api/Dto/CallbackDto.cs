@@ -1,0 +1,7 @@
+namespace App.Api
+{
+    public class CallbackDto
+    {
+        public string Endpoint { get; set; }
+    }
+}

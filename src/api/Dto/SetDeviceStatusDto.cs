@@ -1,0 +1,7 @@
+namespace App.Api
+{
+    public class SetDeviceStatusDto
+    {
+        public int StatusId { get; set; }
+    }
+}
