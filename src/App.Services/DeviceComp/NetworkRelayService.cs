@@ -1,7 +1,7 @@
 using Dornerex.CM.Common.Components;
 using log4net;
 using Dornerex.CM.Common;
-using Dornerex.CM.Common.DirectMethod.DirectMethodCommon;
+using static Dornerex.CM.Common.DirectMethod.DirectMethodCommon;
 using Dornerex.CM.Common.Dto;
 using System.Xml;
 using log4net.Util;
@@ -89,27 +89,27 @@ namespace App.Services.DeviceComp
 
                 switch (method)
                 {
-                    case DirectMethod.PowerSwitch1On:
+                    case DirectMethod.Network1RouterWithRelayOn:
                         componentNumber = 1;
                         cmd = "r1=1";
                         break;
-                    case DirectMethod.PowerSwitch1Off:
+                    case DirectMethod.Network1RouterWithRelayOff:
                         componentNumber = 1;
                         cmd = "r1=0";
                         break;
-                    case DirectMethod.PowerSwitch1Reset:
+                    case DirectMethod.Network1CommBtn:
                         componentNumber = 1;
                         cmd = "pl1=1";
                         break;
-                    case DirectMethod.PowerSwitch2On:
+                    case DirectMethod.Network2RouterWithRelayOn:
                         componentNumber = 2;
                         cmd = "r2=1";
                         break;
-                    case DirectMethod.PowerSwitch2Off:
+                    case DirectMethod.Network2RouterWithRelayOff:
                         componentNumber = 2;
                         cmd = "r2=0";
                         break;
-                    case DirectMethod.PowerSwitch2Reset:
+                    case DirectMethod.Network2CommBtn:
                         componentNumber = 2;
                         cmd = "pl2=1";
                         break;

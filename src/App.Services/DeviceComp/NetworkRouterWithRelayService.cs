@@ -1,6 +1,6 @@
 using Dornerex.CM.Common;
 using Dornerex.CM.Common.Components;
-using Dornerex.CM.Common.DirectMethod.DirectMethodCommon;
+using static Dornerex.CM.Common.DirectMethod.DirectMethodCommon;
 using Dornerex.CM.Common.Dto;
 using log4net;
 using log4net.Util;

@@ -8,7 +8,7 @@ using Dornerex.CM.Common.Dto;
 using Newtonsoft.Json;
 using System.Linq;
 using log4net;
-using static AppConfig;
+using static App.AppConfig;
 using System.Threading.Tasks;
 using System.Globalization;
 using App.Services;
