@@ -15,7 +15,7 @@ public static class YAPI
     {
         try
         {
-            var functions = JObject.Parse(_http.GetStringAsync(url.TrimEnd('/') + "/functions").GetAwaiter().GetResult());
+            var functions = Get(url.TrimEnd('/') + "/functions") ?? throw new InvalidOperationException("no function list");
             lock (_hubs)
             {
                 _hubs[url] = functions;
@@ -51,13 +51,20 @@ public static class YAPI
     {
         try
         {
-            using var response = _http.GetAsync(hubUrl.TrimEnd('/') + "/functions/" + Uri.EscapeDataString(name)).GetAwaiter().GetResult();
-            return response.IsSuccessStatusCode ? JObject.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult()) : null;
+            return Get(hubUrl.TrimEnd('/') + "/functions/" + Uri.EscapeDataString(name));
         }
         catch (Exception)
         {
             return null;
         }
+    }
+
+    // Synchronous, as the library's calls are: no thread pool thread is needed to finish it
+    private static JObject Get(string url)
+    {
+        using var response = _http.Send(new HttpRequestMessage(HttpMethod.Get, url));
+        using var reader = new StreamReader(response.Content.ReadAsStream());
+        return response.IsSuccessStatusCode ? JObject.Parse(reader.ReadToEnd()) : null;
     }
 }
 
