@@ -30,6 +30,7 @@ def log(device, text):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
     device = None  # set per server
 
     def log_message(self, *args):

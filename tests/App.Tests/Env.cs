@@ -29,6 +29,9 @@ public static class Env
 
     static Env()
     {
+        log4net.Config.BasicConfigurator.Configure(log4net.LogManager.GetRepository(typeof(Program).Assembly));
+        // stand-ins left by an earlier run that was cut short
+        Start("pkill", "-f \"serial_devices.py --display 1=/tmp/cm-tests|devices.py --base-port 18100\"", new StringBuilder()).WaitForExit();
         Start("python3", $"-u stubs/serial_devices.py --display 1={Tmp}/display1 --ecu {Tmp}/ecu", _serial);
         Start("python3", "-u stubs/devices.py --base-port 18100 --camera-events 2", _devices);
         Run("bash", "stubs/ssh/start.sh");
@@ -91,6 +94,19 @@ public static class Env
     public static string Serial(int mark = 0)
     {
         lock (_serial) return _serial.ToString(mark, _serial.Length - mark);
+    }
+
+    /// <summary>Waits until the serial stand-ins have printed the text since the mark</summary>
+    public static void AssertSerial(int mark, string text)
+    {
+        try
+        {
+            WaitFor(() => Serial(mark).Contains(text), 5);
+        }
+        catch (TimeoutException)
+        {
+            Assert.Contains(text, Serial(mark));
+        }
     }
 
     public static int SerialMark()
