@@ -8,7 +8,7 @@ public static class YAPI
     public const int SUCCESS = 0;
     public const int IO_ERROR = -8;
 
-    private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+    private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
     private static readonly Dictionary<string, JObject> _hubs = new Dictionary<string, JObject>();
 
     public static int RegisterHub(string url, ref string errmsg)
