@@ -85,7 +85,8 @@ internal static class MainExecService
     /// </summary>
     public static async Task ExecLoopIterationAsync()
     {
-        var dto = await GetDeviceStatus();
+        var store = LocalStoreService.GetLoacalStore();
+        var dto = await GetDeviceStatus(store);
         var violations = ThresholdService.GetThresholdViolations(dto);
         var newViolations = ThresholdService.UpdateActiveAlerts(violations);
         if (DateTime.Now >= _lastSendTime.AddSeconds(Program.Config.SendIntervalSec))
@@ -106,19 +107,18 @@ internal static class MainExecService
         }
         ThresholdService.ResetActiveAlerts(violations);
 
-        ApplyDisplayRules(dto);
+        ApplyDisplayRules(dto, store);
     }
 
     public static async Task<CmAllDataDto> GetAndSendDeviceStatus()
     {
-        var dto = await GetDeviceStatus();
+        var dto = await GetDeviceStatus(LocalStoreService.GetLoacalStore());
         await SendDeviceStatus(dto);
         return dto;
     }
 
-    private static async Task<CmAllDataDto> GetDeviceStatus()
+    private static async Task<CmAllDataDto> GetDeviceStatus(LocalStoreService.LocalStoreData store)
     {
-        var store = LocalStoreService.GetLoacalStore();
         var dto = new CmAllDataDto
         {
             IotDeviceId = Program.Config.DeviceId,
@@ -255,16 +255,15 @@ internal static class MainExecService
         }
     }
 
-    private static void ApplyDisplayRules(CmAllDataDto dto)
+    private static void ApplyDisplayRules(CmAllDataDto dto, LocalStoreService.LocalStoreData store)
     {
-        var store = LocalStoreService.GetLoacalStore();
+        var inOffTime = IsInOffTime(store.DeviceLocalSettings, DateTime.Now);
         foreach (var display in Program.Config.Components.Where(i => i.Category == DisplayService.DisplayCategory))
         {
             var n = display.Number;
             try
             {
                 // 1. Off-time windows
-                var inOffTime = IsInOffTime(store.DeviceLocalSettings, DateTime.Now);
                 _displayInOffTime.TryGetValue(n, out var wasInOffTime);
                 if (inOffTime != wasInOffTime)
                 {
