@@ -7,6 +7,7 @@ answers from it and prints what it is asked:
   +11, +12 routers with relay 1 and 2    GET /status, GET /set?state=on|off, GET /reset, POST /ubus (JSON-RPC)
   +21      UPS REST API                   POST /token, GET /status, /output, /powerbank, /powerService/[suppliers/ID]
                                           POST /powerService/suppliers/ID/actions/powerDown|powerCycle
+                                          (powerDown of a group already down: 409)
   +31, +32 HikVision cameras 1 and 2      GET /ISAPI/System/status, PUT /ISAPI/Event/notification/httpHosts
   +41      Yoctopuce hub                  GET /functions, GET|POST /functions/NAME (the stubs' own protocol)
   +51      phone (local mode)             POST any path: a report; GET /reports: those received
@@ -158,6 +159,8 @@ class Ups:
         if m and m.group(1) in self.suppliers:
             supplier = self.suppliers[m.group(1)]
             if m.group(3) == "powerDown" and method == "POST":
+                if not supplier["on"]:
+                    return 409, json.dumps({"error": "already powered down"}), "application/json"
                 supplier["on"] = False
             elif m.group(3) == "powerCycle" and method == "POST":
                 supplier["on"] = True

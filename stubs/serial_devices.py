@@ -106,7 +106,7 @@ class Ecu:
 
     def line(self):
         a = self.args
-        heater = "_" + ("2" if a.temp_protection else "_") + "_" + ("4" if a.heater else "_")
+        heater = "_," + ("2" if a.temp_protection else "_") + ",_," + ("4" if a.heater else "_")
         uptime = a.uptime + int(time.time() - self.started)
         return f"{a.fans},{a.internal_temp},{a.intake_temp},{a.air_filters},{a.enclosure},{heater},{uptime}s"
 

@@ -47,7 +47,7 @@ namespace App.Base
                     _log.Warn(ex.Message);
                     status = HttpStatusCode.Forbidden;
                 }
-                else if (ex is BadRequestException || ex is ArgumentException)     //400
+                else if (ex is BadRequestException || ex is ArgumentException || ex is BadHttpRequestException)     //400
                 {
                     _log.Warn(ex.Message);
                     status = HttpStatusCode.BadRequest;
@@ -72,7 +72,7 @@ namespace App.Base
                 context.Response.StatusCode = (int)status;
                 context.Response.ContentType = "application/json";
 
-                await context.Response.WriteAsync(GetJsonError(ex.Message));
+                await context.Response.WriteAsync(GetJsonError(ex is ApplicationException || status != HttpStatusCode.InternalServerError ? ex.Message : "Internal server error"));
             }
 
             _log.Debug("end");

@@ -20,7 +20,7 @@ namespace App.Api
     public class DevController : ApiBase
     {
         [HttpGet, HttpPost, HttpPut, HttpDelete, HttpHead, HttpOptions, HttpPatch]
-        public async void LogRequest()
+        public async Task LogRequest()
         {
             await LogRequestAsync();
         }

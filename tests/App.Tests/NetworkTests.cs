@@ -97,6 +97,7 @@ public class NetworkTests
 
         Assert.Equal(200, Env.Call("UpsShutdown").Status);
         Assert.Equal(0, Env.Report().UOuputPower);
+        Assert.Equal(500, Env.Call("UpsShutdown").Status);
         Assert.Equal(200, Env.Call("UpsRelayG1").Status);
         Assert.Equal(180, Env.Report().UOuputPower);
         Assert.Equal(200, Env.Call("UpsRelayG2").Status);

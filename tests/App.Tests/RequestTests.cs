@@ -1,5 +1,8 @@
+using System.Text;
+using App.Api;
 using App.Base;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using Xunit;
 
 namespace App.Tests;
@@ -9,18 +12,19 @@ namespace App.Tests;
 /// </summary>
 public class RequestTests
 {
-    public static TheoryData<Exception, int> Errors => new()
+    public static TheoryData<Exception, int, string> Errors => new()
     {
-        { new UnauthorizedAccessException("failed"), 401 },
-        { new ForbiddenException("failed"), 403 },
-        { new BadRequestException("failed"), 400 },
-        { new ApplicationException("failed"), 500 },
-        { new NullReferenceException("failed"), 500 }
+        { new UnauthorizedAccessException("failed"), 401, "failed" },
+        { new ForbiddenException("failed"), 403, "failed" },
+        { new BadRequestException("failed"), 400, "failed" },
+        { new BadHttpRequestException("failed"), 400, "failed" },
+        { new ApplicationException("failed"), 500, "failed" },
+        { new NullReferenceException("failed"), 500, "Internal server error" }
     };
 
     [Theory]
     [MemberData(nameof(Errors))]
-    public void Request_AnswersAnErrorAsJsonWithItsStatus(Exception error, int status)
+    public void Request_AnswersAnErrorAsJsonWithItsStatus(Exception error, int status, string message)
     {
         var context = new DefaultHttpContext();
         context.Response.Body = new MemoryStream();
@@ -30,6 +34,18 @@ public class RequestTests
         Assert.Equal(status, context.Response.StatusCode);
         Assert.Equal("application/json", context.Response.ContentType);
         context.Response.Body.Position = 0;
-        Assert.Equal("{\"success\":false,\"message\":\"failed\"}", new StreamReader(context.Response.Body).ReadToEnd());
+        Assert.Equal($"{{\"success\":false,\"message\":\"{message}\"}}", new StreamReader(context.Response.Body).ReadToEnd());
+    }
+
+    [Fact]
+    public void DevLogRequest_EndsOnlyWhenTheBodyIsRead()
+    {
+        var context = new DefaultHttpContext();
+        context.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes("{\"a\":1}"));
+        var dev = new DevController { ControllerContext = new ControllerContext { HttpContext = context } };
+
+        ((Task)typeof(DevController).GetMethod("LogRequest").Invoke(dev, null)).Wait();
+
+        Assert.Equal(context.Request.Body.Length, context.Request.Body.Position);
     }
 }

@@ -101,11 +101,11 @@ internal class EcuService
             // 1: temp. protection, 3: heater status
             if (ecuValues.Length > 12)
             {
-                string heaterString = ecuValues[12].Trim();
+                string heaterString = string.Concat(ecuValues.Skip(12).Take(4).Select(i => i.Trim()));
                 if (heaterString.Length < 4)
                 {
                     dto.AddError($"{component.Key} - {component.Number} - " +
-                                 $"e_heater_status and e_temp_protection not set, field (index 12) value [" + heaterString + "] length < 4");
+                                 $"e_heater_status and e_temp_protection not set, fields (index 12-15) value [" + heaterString + "] length < 4");
                 }
                 else
                 {
@@ -118,7 +118,7 @@ internal class EcuService
                 }
             }
 
-            if (ecuValues.Length > 13 && int.TryParse(ecuValues[13].Trim().Replace("s", ""), out val))
+            if (ecuValues.Length > 16 && int.TryParse(ecuValues[16].Trim().Replace("s", ""), out val))
             {
                 dto.EUptime = val;
             }

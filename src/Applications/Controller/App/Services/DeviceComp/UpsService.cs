@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Security;
 using System.Text;
 using System.Threading.Tasks;
 using Dornerex.CM.Common.Components;
@@ -279,7 +280,7 @@ namespace App.Services.DeviceComp
             {
                 using (HttpClientHandler httpClientHandler = new HttpClientHandler())
                 {
-                    httpClientHandler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => { return true; };
+                    httpClientHandler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => { return errors == SslPolicyErrors.None; };
                     using (HttpClient client = new HttpClient(httpClientHandler))
                     {
                         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
@@ -309,7 +310,7 @@ namespace App.Services.DeviceComp
             {
                 using (HttpClientHandler httpClientHandler = new HttpClientHandler())
                 {
-                    httpClientHandler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => { return true; };
+                    httpClientHandler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => { return errors == SslPolicyErrors.None; };
                     using (HttpClient client = new HttpClient(httpClientHandler))
                     {
                         if (!string.IsNullOrEmpty(accessToken))
@@ -323,6 +324,7 @@ namespace App.Services.DeviceComp
                             {
                                 _log.Debug($"DoJsonPostRequest [{url}] response ({response.StatusCode}): {result}");
                             }
+                            response.EnsureSuccessStatusCode();
                             return result;
                         }
                     }
