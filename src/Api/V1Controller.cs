@@ -236,7 +236,7 @@ namespace App.Api
         [HttpGet]
         public ApiResult<List<ThresholdDto>> GetThresholds()
         {
-            var thresholds = LocalStoreService.GetLoacalStore().Thresholds;
+            var thresholds = LocalStoreService.GetLocalStore().Thresholds;
 
             return ApiResult<List<ThresholdDto>>.Ok(thresholds);
         }

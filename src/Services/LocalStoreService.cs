@@ -18,15 +18,15 @@ internal static class LocalStoreService
         public List<ThresholdDto> Thresholds { get; set; }
     }
 
-    public static LocalStoreData GetLoacalStore()
+    public static LocalStoreData GetLocalStore()
     {
         lock (_locker)
         {
-            return ReadLoacalStore();
+            return ReadLocalStore();
         }
     }
 
-    public static void SaveLoacalStore(LocalStoreData store)
+    public static void SaveLocalStore(LocalStoreData store)
     {
         lock (_locker)
         {
@@ -38,7 +38,7 @@ internal static class LocalStoreService
     {
         lock (_locker)
         {
-            var store = ReadLoacalStore();
+            var store = ReadLocalStore();
             store.DeviceStatusId = statusId;
             WriteLocalStore(store);
         }
@@ -48,17 +48,17 @@ internal static class LocalStoreService
     {
         lock (_locker)
         {
-            var store = ReadLoacalStore();
+            var store = ReadLocalStore();
             store.DeviceLocalSettings.SetDisplayBacklightLevel(displayNumber, backlightLevel);
             WriteLocalStore(store);
         }
     }
 
-    public static void SeAmbientSensorSettings(AmbientSensorSettingsDto dto)
+    public static void SetAmbientSensorSettings(AmbientSensorSettingsDto dto)
     {
         lock (_locker)
         {
-            var store = ReadLoacalStore();
+            var store = ReadLocalStore();
             var displaySettings = store.DeviceLocalSettings.GetDisplaySettings(dto.Number);
             displaySettings.DMinAmbientLight = dto.DMinAmbientLight;
             displaySettings.DMaxAmbientLight = dto.DMaxAmbientLight;
@@ -74,7 +74,7 @@ internal static class LocalStoreService
     {
         lock (_locker)
         {
-            var store = ReadLoacalStore();
+            var store = ReadLocalStore();
             store.DeviceLocalSettings.WdTimeOffFrom = dto.WdTimeOffFrom;
             store.DeviceLocalSettings.WdTimeOffTo = dto.WdTimeOffTo;
             store.DeviceLocalSettings.WkndTimeOffFrom = dto.WkndTimeOffFrom;
@@ -89,7 +89,7 @@ internal static class LocalStoreService
     {
         lock (_locker)
         {
-            var store = GetLoacalStore();
+            var store = GetLocalStore();
             return store.Thresholds;
         }
     }
@@ -98,7 +98,7 @@ internal static class LocalStoreService
     {
         lock (_locker)
         {
-            var store = ReadLoacalStore();
+            var store = ReadLocalStore();
             store.Thresholds = thresholds;
             WriteLocalStore(store);
         }
@@ -108,7 +108,7 @@ internal static class LocalStoreService
     {
         lock (_locker)
         {
-            var store = ReadLoacalStore();
+            var store = ReadLocalStore();
             store.CallbackEndpoint = endpoint;
             WriteLocalStore(store);
         }
@@ -118,12 +118,12 @@ internal static class LocalStoreService
     {
         lock (_locker)
         {
-            var store = GetLoacalStore();
+            var store = GetLocalStore();
             return store.CallbackEndpoint;
         }
     }
 
-    private static LocalStoreData ReadLoacalStore()
+    private static LocalStoreData ReadLocalStore()
     {
         string fileContent = "";
         if (File.Exists(Program.Config.LocalStoreFilePath))
@@ -161,7 +161,7 @@ internal static class LocalStoreService
             catch (Exception ex2)
             {
                 ex = ex2;
-                _log.Error($"WriteLoacalStore [{Program.Config.LocalStoreFilePath}] try {i} failed: {ex2.Message}");
+                _log.Error($"WriteLocalStore [{Program.Config.LocalStoreFilePath}] try {i} failed: {ex2.Message}");
             }
             Thread.Sleep(1000);
         }

@@ -85,7 +85,7 @@ internal static class MainExecService
     /// </summary>
     public static async Task ExecLoopIterationAsync()
     {
-        var store = LocalStoreService.GetLoacalStore();
+        var store = LocalStoreService.GetLocalStore();
         var dto = await GetDeviceStatus(store);
         var violations = ThresholdService.GetThresholdViolations(dto);
         var newViolations = ThresholdService.UpdateActiveAlerts(violations);
@@ -112,7 +112,7 @@ internal static class MainExecService
 
     public static async Task<CmAllDataDto> GetAndSendDeviceStatus()
     {
-        var dto = await GetDeviceStatus(LocalStoreService.GetLoacalStore());
+        var dto = await GetDeviceStatus(LocalStoreService.GetLocalStore());
         await SendDeviceStatus(dto);
         return dto;
     }

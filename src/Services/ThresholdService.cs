@@ -68,7 +68,7 @@ namespace App.Services
                 {
                     if (_thresholds == null)
                     {
-                        _thresholds = LocalStoreService.GetLoacalStore().Thresholds; // reload
+                        _thresholds = LocalStoreService.GetLocalStore().Thresholds; // reload
                     }
                     violations = BaseThresholdService.GetThresholdViolations(data, _thresholds);
                 }

@@ -99,9 +99,9 @@ namespace App.Services
         /// <param name="data">Json data for POST request (leave it null for GET)</param>
         /// <returns>Json object</returns>
 
-        public static JObject DoJsontRequest(string url, object data = null)
+        public static JObject DoJsonRequest(string url, object data = null)
         {
-            return DoJsontRequestAsync(url, data).Result;
+            return DoJsonRequestAsync(url, data).Result;
         }
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace App.Services
         /// <param name="url">Url</param>
         /// <param name="data">Json data for POST request (leave it null for GET)</param>
         /// <returns>Json object</returns>
-        public static async Task<JObject> DoJsontRequestAsync(string url, object data = null)
+        public static async Task<JObject> DoJsonRequestAsync(string url, object data = null)
         {
             var checkResult = await DoHttpRequestAsync(url, (data == null ? null : (data is string ? (string)data : JsonConvert.SerializeObject(data))));
 

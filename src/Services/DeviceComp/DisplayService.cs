@@ -192,7 +192,7 @@ namespace App.Services.DeviceComp
                         DisplayWrite(port, "E730", 1, "Set backlit inverted to normal");
 
                         // read current backlight level for soft-on-off
-                        int? currentBacklightLevel = LocalStoreService.GetLoacalStore().DeviceLocalSettings.GetDisplayBacklightLevel(dto.DisplayNumber);
+                        int? currentBacklightLevel = LocalStoreService.GetLocalStore().DeviceLocalSettings.GetDisplayBacklightLevel(dto.DisplayNumber);
                         if (currentBacklightLevel == null)
                         {
                             currentBacklightLevel = Result2Int(DisplayWrite(port, "E03F", 2, "Read backlight level"));
@@ -358,18 +358,18 @@ namespace App.Services.DeviceComp
             }
 
             // update touch matrix
-            int? touchMtrixNumber = GetDisplayTouchMatrixNumber((int)dto.DisplayNumber);
-            if (touchMtrixNumber != null)
+            int? touchMatrixNumber = GetDisplayTouchMatrixNumber((int)dto.DisplayNumber);
+            if (touchMatrixNumber != null)
             {
                 try
                 {
                     if (dto.DTouchScreenStatus == "ON")
                     {
-                        var status = TouchMatrixService.IsTouchMatrixEnabled((int)touchMtrixNumber);
+                        var status = TouchMatrixService.IsTouchMatrixEnabled((int)touchMatrixNumber);
 
                         if (status != true)
                         {
-                            var result = TouchMatrixService.SetEnabled((int)touchMtrixNumber, true, null);
+                            var result = TouchMatrixService.SetEnabled((int)touchMatrixNumber, true, null);
                             if (!string.IsNullOrEmpty(result))
                             {
                                 errors.Add(result);
@@ -378,11 +378,11 @@ namespace App.Services.DeviceComp
                     }
                     else if (dto.DTouchScreenStatus == "OFF")
                     {
-                        var status = TouchMatrixService.IsTouchMatrixEnabled((int)touchMtrixNumber);
+                        var status = TouchMatrixService.IsTouchMatrixEnabled((int)touchMatrixNumber);
 
                         if (status != false)
                         {
-                            var result = TouchMatrixService.SetEnabled((int)touchMtrixNumber, false, null);
+                            var result = TouchMatrixService.SetEnabled((int)touchMatrixNumber, false, null);
                             if (!string.IsNullOrEmpty(result))
                             {
                                 errors.Add(result);
@@ -666,7 +666,7 @@ namespace App.Services.DeviceComp
                 }
             }
 
-            LocalStoreService.SeAmbientSensorSettings(dto);
+            LocalStoreService.SetAmbientSensorSettings(dto);
 
             CmAllDataDto result = await MainExecService.GetAndSendDeviceStatus();
             result.Errors = new List<string>();
@@ -1005,12 +1005,12 @@ namespace App.Services.DeviceComp
             if (on)
             {
                 _log.Info("LCD soft ON");
-                DisplayWrite(port, "c8 31", 0, cmdDescirption: "LCD soft ON", readAcknowledge: true);
+                DisplayWrite(port, "c8 31", 0, cmdDescription: "LCD soft ON", readAcknowledge: true);
             }
             else
             {
                 _log.Info("LCD soft OFF");
-                DisplayWrite(port, "c8 30", 0, cmdDescirption: "LCD soft OFF", readAcknowledge: true);
+                DisplayWrite(port, "c8 30", 0, cmdDescription: "LCD soft OFF", readAcknowledge: true);
             }
         }
 
@@ -1058,7 +1058,7 @@ namespace App.Services.DeviceComp
                 }
                 catch (Exception ex)
                 {
-                    _log.Error($"SetDisplaySoftOnOf(on={on}) error: {ex.Message}", ex is ApplicationException ? null : ex);
+                    _log.Error($"SetDisplaySoftOnOff(on={on}) error: {ex.Message}", ex is ApplicationException ? null : ex);
                 }
                 finally
                 {
@@ -1115,12 +1115,12 @@ namespace App.Services.DeviceComp
         /// <param name="port"></param>
         /// <param name="hex"></param>
         /// <param name="readBytes"></param>
-        /// <param name="cmdDescirption"></param>
+        /// <param name="cmdDescription"></param>
         /// <param name="readAcknowledge"></param>
         /// <returns></returns>
-        public static byte[] DisplayWrite(SerialPort port, string hex, int readBytes = 0, string cmdDescirption = "", bool readAcknowledge = false)
+        public static byte[] DisplayWrite(SerialPort port, string hex, int readBytes = 0, string cmdDescription = "", bool readAcknowledge = false)
         {
-            _log.Debug($"Display write: [{hex}] - {cmdDescirption}");
+            _log.Debug($"Display write: [{hex}] - {cmdDescription}");
             int tryCount = 0;
             Exception ex = null;
             do

@@ -187,7 +187,7 @@ public class NetworkRouterWithRelayService
             if (!Program.Config.NetworkRouterWithRelayResetCmd.Contains("[%ubus_rpc_session%]"))
                 throw new ApplicationException("NetworkRouterWithRelayResetCmd does not contain [%ubus_rpc_session%] replacement tag");
 
-            var authResult = WebApiService.DoJsontRequest(conf.JsonRpcUrl, Program.Config.NetworkRouterWithRelayAuthCmd);
+            var authResult = WebApiService.DoJsonRequest(conf.JsonRpcUrl, Program.Config.NetworkRouterWithRelayAuthCmd);
 
             var sessionId = (string)authResult["result"]?[1]?["ubus_rpc_session"];
 
@@ -196,7 +196,7 @@ public class NetworkRouterWithRelayService
 
             var cmd = Program.Config.NetworkRouterWithRelayResetCmd.Replace("[%ubus_rpc_session%]", sessionId);
 
-            var cmdResult = WebApiService.DoJsontRequest(conf.JsonRpcUrl, cmd);
+            var cmdResult = WebApiService.DoJsonRequest(conf.JsonRpcUrl, cmd);
 
             var res = cmdResult?["result"];
 
