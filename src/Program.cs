@@ -71,7 +71,7 @@ namespace App
                 var config = configBuilder.Build();
                 config.GetSection("AppConfig").Bind(Config);
 
-                _log.Info($"AppConfig binded - DeviceId=[{Config.DeviceId}], DeviceType=[{Config.DeviceType}], Components configured={Config.Components?.Count ?? 0}, LocalMode={Config.LocalMode}, DebugMode={Config.DebugMode}, TestMode={Config.DevMode}, SendIntervalSec={Config.SendIntervalSec}, ExecLoopSleepSec={Config.ExecLoopSleepSec}");
+                _log.Info($"AppConfig binded - DeviceId=[{Config.DeviceId}], DeviceType=[{Config.DeviceType}], Components configured={Config.Components?.Count ?? 0}, LocalMode={Config.LocalMode}, DebugMode={Config.DebugMode}, DevMode={Config.DevMode}, SendIntervalSec={Config.SendIntervalSec}, ExecLoopSleepSec={Config.ExecLoopSleepSec}");
                 if (Config.LocalMode && Config.SendIntervalSec < 10)
                 {
                     throw new ApplicationException($"Invalid configuration, minimum SendIntervalSec for local mode is 10 seconds");
@@ -172,13 +172,13 @@ namespace App
                     var hikVisionCameraComponents = Config.GetHikVisionCameraComponents();
                     if (hikVisionCameraComponents.Count > 0)
                     {
-                        var t2 = new Thread(() =>
+                        var cameraThread = new Thread(() =>
                         {
                             HikVisionCameraService.Init(hikVisionCameraComponents);
                         });
-                        t2.Start();
+                        cameraThread.Start();
                     }
-                    var t1 = new Thread(async () =>
+                    var execLoopThread = new Thread(async () =>
                     {
                         try
                         {
@@ -201,7 +201,7 @@ namespace App
                             await app.StopAsync();
                         }
                     });
-                    t1.Start();
+                    execLoopThread.Start();
 
                     app.Run();
                 }

@@ -158,10 +158,10 @@ internal static class LocalStoreService
                 File.WriteAllText(Program.Config.LocalStoreFilePath, JsonConvert.SerializeObject(store, Formatting.Indented));
                 return;
             }
-            catch (Exception ex2)
+            catch (Exception e)
             {
-                ex = ex2;
-                _log.Error($"WriteLocalStore [{Program.Config.LocalStoreFilePath}] try {i} failed: {ex2.Message}");
+                ex = e;
+                _log.Error($"WriteLocalStore [{Program.Config.LocalStoreFilePath}] try {i} failed: {e.Message}");
             }
             Thread.Sleep(1000);
         }

@@ -52,14 +52,14 @@ namespace App.Services.DeviceComp
                     _log.Debug($"GetCmData - portName=["
                         + $"{displayConfig.PortName}], baudRate=[{Program.Config.DisplayBaudRate}], parity=[{Program.Config.DisplayParity}], dataBits=[{Program.Config.DisplayDataBits}], stopBits=[{Program.Config.DisplayStopBits}], DisplayGetCmDataRetryCnt=[{Program.Config.DisplayGetCmDataRetryCnt}], DisplayGetCmDataRetrySleep=[{Program.Config.DisplayGetCmDataRetrySleep}]");
 
-                    bool dataFetchNeeded = false;
+                    bool dataFetched = false;
                     int tryCount = 0;
                     do
                     {
                         try
                         {
                             tryCount++;
-                            dataFetchNeeded = ReadCmData(dto, displayConfig, component);
+                            dataFetched = ReadCmData(dto, displayConfig, component);
                         }
                         catch (TimeoutException ex)
                         {
@@ -74,7 +74,7 @@ namespace App.Services.DeviceComp
                                 System.Threading.Thread.Sleep(Program.Config.DisplayGetCmDataRetrySleep);
                             }
                         }
-                    } while (!dataFetchNeeded && tryCount < 1 + Program.Config.DisplayGetCmDataRetryCnt);
+                    } while (!dataFetched && tryCount < 1 + Program.Config.DisplayGetCmDataRetryCnt);
 
                 }
                 catch (Exception ex)
@@ -397,16 +397,16 @@ namespace App.Services.DeviceComp
                 }
             }
 
-            CmAllDataDto result2 = await MainExecService.GetAndSendDeviceStatus();
+            CmAllDataDto reportAllData = await MainExecService.GetAndSendDeviceStatus();
             if (errors.Count > 0)
             {
-                result2.Errors = errors;
+                reportAllData.Errors = errors;
             }
             else
             {
-                result2.Errors = new List<string>();
+                reportAllData.Errors = new List<string>();
             }
-            return result2;
+            return reportAllData;
         }
 
         /// <summary>
@@ -838,9 +838,9 @@ namespace App.Services.DeviceComp
 
                 // read gamma
                 byte[] result = DisplayWrite(port, "9D3F", 1, "Read gamma");
-                string resultGammaAsci = Encoding.ASCII.GetString(result);
+                string resultGammaAscii = Encoding.ASCII.GetString(result);
                 decimal? resultGamma = null;
-                switch (resultGammaAsci)
+                switch (resultGammaAscii)
                 {
                     case "5":
                         resultGamma = 1.8M;
@@ -870,7 +870,7 @@ namespace App.Services.DeviceComp
                         dto.D3GammaValue = resultGamma;
                         break;
                 }
-                _log.Debug($"Gamma read asci: [{resultGammaAsci}], hex: [{ByteArrayToString(result)}] -> [{resultGamma}]");
+                _log.Debug($"Gamma read asci: [{resultGammaAscii}], hex: [{ByteArrayToString(result)}] -> [{resultGamma}]");
 
                 // read red color balance
                 int resRedColorBalance = Result2Int(DisplayWrite(port, "B43F", 2, "Read red color balance"));

@@ -262,7 +262,7 @@ internal class HikVisionCameraService
         {
             try
             {
-                var camIp = !string.IsNullOrWhiteSpace(cameraConfig.CallbackIp)
+                var callbackIp = !string.IsNullOrWhiteSpace(cameraConfig.CallbackIp)
                     ? cameraConfig.CallbackIp
                     : Program.GetHostIp();
 
@@ -277,7 +277,7 @@ internal class HikVisionCameraService
                                 <protocolType>HTTP</protocolType>
                                 <parameterFormatType>XML</parameterFormatType>
                                 <addressingFormatType>ipaddress</addressingFormatType>
-                                <ipAddress>{camIp}</ipAddress>
+                                <ipAddress>{callbackIp}</ipAddress>
                                 <portNo>{cameraConfig.CallbackPort}</portNo>
                                 <userName></userName>
                                 <httpAuthenticationMethod>none</httpAuthenticationMethod>

@@ -219,10 +219,10 @@ namespace App.Services.DeviceComp
                             _log.Error("ExecuteCmd [" + cmd + "] timeout: " + te.Message);
                             throw new ApplicationException("Executing ssh command timeout: " + te.Message);
                         }
-                        catch (Exception e2)
+                        catch (Exception e)
                         {
-                            _log.Error("ExecuteCmd [" + cmd + "] error: "+ e2.Message, e2);
-                            throw new ApplicationException("Executing ssh command error: " + e2.Message);
+                            _log.Error("ExecuteCmd [" + cmd + "] error: "+ e.Message, e);
+                            throw new ApplicationException("Executing ssh command error: " + e.Message);
                         }
                     }
                 }

@@ -55,10 +55,10 @@ namespace App.Services.DeviceComp
                 {
                     var jsonResult = DoJsonGetRequest(Program.Config.UpsOutputUrl, accessToken).Result;
                     dto.UOuputPower = jsonResult?.SelectToken("measures.activePower")?.Value<int?>();
-                    decimal? _value = jsonResult?.SelectToken("measures.voltage")?.Value<decimal?>();
-                    if (_value != null)
+                    decimal? voltage = jsonResult?.SelectToken("measures.voltage")?.Value<decimal?>();
+                    if (voltage != null)
                     {
-                        dto.UInputVoltage = Convert.ToInt32(Math.Round((decimal) _value));
+                        dto.UInputVoltage = Convert.ToInt32(Math.Round((decimal) voltage));
                     }
                 }
                 catch (Exception e)

@@ -39,13 +39,13 @@ namespace App.Services.DeviceComp
                         if (Program.Config.DebugMode)
                             _log.Debug($"YAPI.RegisterHub([{Program.Config.YoctoButtonUrl}])");
 
-                        YAnButton def = YAnButton.FindAnButton(Program.Config.YoctoButtonId);
-                        if (def == null)
+                        YAnButton button = YAnButton.FindAnButton(Program.Config.YoctoButtonId);
+                        if (button == null)
                             throw new ApplicationException($"AnButton [{Program.Config.YoctoButtonId}] not found, check identification");
-                        if (!def.isOnline())
+                        if (!button.isOnline())
                             throw new ApplicationException("AnButton not online, check USB cable");
 
-                        dto.EHumidity = def.calibratedValue;
+                        dto.EHumidity = button.calibratedValue;
                         _log.Debug($"GetCmLiquidSensorData - EHumidity=[{dto.EHumidity}]");
                     }
                     finally
@@ -103,13 +103,13 @@ namespace App.Services.DeviceComp
                                 if (string.IsNullOrEmpty(component.LogicalName))
                                     throw new ApplicationException($"Missing LogicalName component config");
 
-                                YAnButton def = YAnButton.FindAnButton(component.LogicalName);
-                                if (def == null)
+                                YAnButton button = YAnButton.FindAnButton(component.LogicalName);
+                                if (button == null)
                                     throw new ApplicationException($"AnButton [{component.LogicalName}] not found, check identification");
-                                if (!def.isOnline())
+                                if (!button.isOnline())
                                     throw new ApplicationException("AnButton not online, check USB cable");
 
-                                int value = def.calibratedValue;
+                                int value = button.calibratedValue;
                                 switch (component.Number)
                                 {
                                     case 1:
@@ -197,31 +197,31 @@ namespace App.Services.DeviceComp
 
                         rawval = sensor.currentValue;
 
-                        var aldisplays = Program.Config.Components.Where(i => i.Category == "Display" && i.Als == component.Number).ToList();
-                        if (aldisplays == null || aldisplays.Count == 0)
+                        var alsDisplays = Program.Config.Components.Where(i => i.Category == "Display" && i.Als == component.Number).ToList();
+                        if (alsDisplays == null || alsDisplays.Count == 0)
                         {
                             _log.Error($"No display configured to use ALS {component.Number}");
                         }
                         else
                         {
-                            int rawval2 = Convert.ToInt32(Math.Round(rawval, 0));
+                            int ambientLight = Convert.ToInt32(Math.Round(rawval, 0));
 
-                            for (int i = 0; i < aldisplays.Count; i++)
+                            for (int i = 0; i < alsDisplays.Count; i++)
                             {
-                                var comp = aldisplays[i];
+                                var comp = alsDisplays[i];
                                 switch (comp.Number)
                                 {
                                     case 1:
-                                        dto.DAmbientLight = rawval2;
-                                        _log.Debug($"GetCmAmbientSensorData - DAmbientLight=[{rawval2}]");
+                                        dto.DAmbientLight = ambientLight;
+                                        _log.Debug($"GetCmAmbientSensorData - DAmbientLight=[{ambientLight}]");
                                         break;
                                     case 2:
-                                        dto.D2AmbientLight = rawval2;
-                                        _log.Debug($"GetCmAmbientSensorData - D2AmbientLight=[{rawval2}]");
+                                        dto.D2AmbientLight = ambientLight;
+                                        _log.Debug($"GetCmAmbientSensorData - D2AmbientLight=[{ambientLight}]");
                                         break;
                                     case 3:
-                                        dto.D3AmbientLight = rawval2;
-                                        _log.Debug($"GetCmAmbientSensorData - D3AmbientLight=[{rawval2}]");
+                                        dto.D3AmbientLight = ambientLight;
+                                        _log.Debug($"GetCmAmbientSensorData - D3AmbientLight=[{ambientLight}]");
                                         break;
                                 }
                             }
