@@ -74,50 +74,44 @@ internal class DirectMethodService
                 case DirectMethodType.Network2RouterWithRelayOn:
                 case DirectMethodType.Network1CommBtn:
                 case DirectMethodType.Network2CommBtn:
-                    var urResult = NetworkRelayService.ExecuteDirectMethod(method);
                     resultObj = new DirectMethodResult<string>
                     {
-                        Result = urResult
+                        Result = NetworkRelayService.ExecuteDirectMethod(method)
                     };
                     break;
 
                 case DirectMethodType.UpsShutdown:
-                    var upsbsd = await UpsService.UpsShutdown();
                     resultObj = new DirectMethodResult<string>
                     {
-                        Result = upsbsd
+                        Result = await UpsService.UpsShutdown()
                     };
                     break;
 
                 case DirectMethodType.UpsRelayG1:
-                    var upsg1 = await UpsService.UpsGroup1Reset();
                     resultObj = new DirectMethodResult<string>
                     {
-                        Result = upsg1
+                        Result = await UpsService.UpsGroup1Reset()
                     };
                     break;
 
                 case DirectMethodType.UpsRelayG2:
-                    var upsg2 = await UpsService.UpsGroup2Reset();
                     resultObj = new DirectMethodResult<string>
                     {
-                        Result = upsg2
+                        Result = await UpsService.UpsGroup2Reset()
                     };
                     break;
 
                 case DirectMethodType.NetworkSwitch1Reset:
-                    var sw1 = NetworkSwitchService.NetworkSwitch1Reset();
                     resultObj = new DirectMethodResult<string>
                     {
-                        Result = sw1
+                        Result = NetworkSwitchService.NetworkSwitch1Reset()
                     };
                     break;
 
                 case DirectMethodType.NetworkSwitch2Reset:
-                    var sw2 = NetworkSwitchService.NetworkSwitch2Reset();
                     resultObj = new DirectMethodResult<string>
                     {
-                        Result = sw2
+                        Result = NetworkSwitchService.NetworkSwitch2Reset()
                     };
                     break;
 
@@ -234,11 +228,11 @@ internal class DirectMethodService
                         throw new ApplicationException("Missing statusId parameter");
                     }
                     LocalStoreService.SetDeviceStatus(statusId.Value);
-                    var d = await MainExecService.GetAndSendDeviceStatus();
-                    d.Errors = new List<string>();
+                    var resultSetDeviceStatus = await MainExecService.GetAndSendDeviceStatus();
+                    resultSetDeviceStatus.Errors = new List<string>();
                     resultObj = new DirectMethodResult<CmAllDataDto>
                     {
-                        Result = d
+                        Result = resultSetDeviceStatus
                     };
                     break;
 

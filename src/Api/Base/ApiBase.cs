@@ -20,8 +20,7 @@ namespace App.Api.Base
             using (StreamReader reader = new
              StreamReader(HttpContext.Request.Body, Encoding.UTF8, true, 1024, true))
             {
-                var x = await reader.ReadToEndAsync();
-                rawBody = x;
+                rawBody = await reader.ReadToEndAsync();
             }
             LogRequest(rawBody);
         }

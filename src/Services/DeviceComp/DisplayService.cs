@@ -228,7 +228,7 @@ namespace App.Services.DeviceComp
                                 StringBuilder sb = new StringBuilder("E0");
                                 sb.Append(LongToDeviceHex((long)dto.DBacklightLevel));
                                 DisplayWrite(port, sb.ToString(), 2, $"Set backlight level to {dto.DBacklightLevel}");
-                                LocalStoreService.SetBacklightLevel((int)dto.DisplayNumber, dto.DBacklightLevel);
+                                LocalStoreService.SetBacklightLevel(dto.DisplayNumber, dto.DBacklightLevel);
                             }
                             catch (Exception ex)
                             {
@@ -358,7 +358,7 @@ namespace App.Services.DeviceComp
             }
 
             // update touch matrix
-            int? touchMatrixNumber = GetDisplayTouchMatrixNumber((int)dto.DisplayNumber);
+            int? touchMatrixNumber = GetDisplayTouchMatrixNumber(dto.DisplayNumber);
             if (touchMatrixNumber != null)
             {
                 try
@@ -1251,8 +1251,7 @@ namespace App.Services.DeviceComp
                 hexString = sb.ToString();
                 for (int i = 0; i < hexString.Length; i += 2)
                 {
-                    string hs = string.Empty;
-                    hs = hexString.Substring(i, 2);
+                    string hs = hexString.Substring(i, 2);
                     uint decval = Convert.ToUInt32(hs, 16);
                     char character = Convert.ToChar(decval);
                     ascii += character;

@@ -185,8 +185,7 @@ internal class EcuService
                         haltCounter++;
 
                         int c = port.ReadByte();
-                        char ch = (char)c;
-                        if (ch == (char)0)
+                        if (c == 0)
                         {
                             _log.Debug($"ReadEcuLine skipping NUL char");
                             continue;

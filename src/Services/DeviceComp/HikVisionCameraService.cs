@@ -184,8 +184,7 @@ internal class HikVisionCameraService
 
             _ = Task.Run(() => RegisterNotificationEndpointAsync(cameraConfig, component.Number));
 
-            IPAddress callbackIpAddress = IPAddress.Any;
-            var endpoint = new IPEndPoint(callbackIpAddress, cameraConfig.CallbackPort);
+            var endpoint = new IPEndPoint(IPAddress.Any, cameraConfig.CallbackPort);
             TcpListener server = new TcpListener(endpoint);
             server.Start();
 

@@ -105,7 +105,7 @@ public class NetworkRouterWithRelayService
 
             var url = conf.SetStatusUrl.Replace("[%state%]", setState);
 
-            var result = WebApiService.DoHttpRequest(url);
+            WebApiService.DoHttpRequest(url);
 
             var actualData = await MainExecService.GetAndSendDeviceStatus();
 

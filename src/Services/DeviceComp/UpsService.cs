@@ -148,12 +148,12 @@ namespace App.Services.DeviceComp
             if (!string.IsNullOrEmpty(groups.Group1Id))
             {
                 var url = Program.Config.UpsPowerService + "suppliers/" + groups.Group1Id + "/actions/powerDown";
-                var _ = await DoJsonPostRequest(url, accessToken);
+                await DoJsonPostRequest(url, accessToken);
             }
             if (!string.IsNullOrEmpty(groups.Group2Id))
             {
                 var url = Program.Config.UpsPowerService + "suppliers/" + groups.Group2Id + "/actions/powerDown";
-                var _ = await DoJsonPostRequest(url, accessToken);
+                await DoJsonPostRequest(url, accessToken);
             }
             return "OK";
         }
@@ -168,7 +168,7 @@ namespace App.Services.DeviceComp
                 throw new ApplicationException($"Could not find group 1 [{Program.Config.UpsGroup1SupplierName}] suppier");
             }
             var url = Program.Config.UpsPowerService + "suppliers/" + groups.Group1Id + "/actions/powerCycle";
-            var _ = await DoJsonPostRequest(url, accessToken);
+            await DoJsonPostRequest(url, accessToken);
             return "OK";
         }
 
@@ -182,7 +182,7 @@ namespace App.Services.DeviceComp
                 throw new ApplicationException($"Could not find group 2 [{Program.Config.UpsGroup2SupplierName}] suppier");
             }
             var url = Program.Config.UpsPowerService + "suppliers/" + groups.Group2Id + "/actions/powerCycle";
-            var _ = await DoJsonPostRequest(url, accessToken);
+            await DoJsonPostRequest(url, accessToken);
             return "OK";
         }
 
