@@ -217,7 +217,7 @@ namespace App.Api
         [HttpPost]
         public async Task<ApiResult<CmAllDataDto>> SetDeviceStatus(SetDeviceStatusDto dto)
         {
-            if (dto.StatusId < 2 || dto.StatusId > 5)
+            if (dto.StatusId < (int)Program.DeviceStatus.Active || dto.StatusId > (int)Program.DeviceStatus.OutOfOrder)
             {
                 throw new BadHttpRequestException($"Invalid statusId {dto.StatusId}");
             }

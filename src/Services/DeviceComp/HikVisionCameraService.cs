@@ -384,7 +384,7 @@ internal class HikVisionCameraService
     /// <summary>
     /// Checks status of / responses
     /// <example>
-    ///    <ResponseStatus version="2.0" xmlns="&#xA;" "="">
+    ///    <ResponseStatus version="2.0" xmlns="http://www.hikvision.com/ver20/XMLSchema">
     ///     <requestURL>/ISAPI/Event/notification/httpHosts</requestURL>
     ///     <statusCode>1</statusCode>
     ///     <statusString>OK</statusString>

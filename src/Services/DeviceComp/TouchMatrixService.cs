@@ -43,7 +43,7 @@ namespace App.Services.DeviceComp
                     enabled = "Disabled";
                 }
 
-                var displayNum = Program.Config.Components.Where(i => i.Category == "Display" && i.TouchMatrix == component.Number)?.FirstOrDefault()?.Number;
+                var displayNum = Program.Config.Components.Where(i => i.Category == DisplayService.DisplayCategory && i.TouchMatrix == component.Number)?.FirstOrDefault()?.Number;
                 if (displayNum == null)
                 {
                     throw new ApplicationException($"Display not found for TouchMatrix {component.Number}");

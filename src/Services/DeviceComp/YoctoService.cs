@@ -197,7 +197,7 @@ namespace App.Services.DeviceComp
 
                         rawval = sensor.currentValue;
 
-                        var alsDisplays = Program.Config.Components.Where(i => i.Category == "Display" && i.Als == component.Number).ToList();
+                        var alsDisplays = Program.Config.Components.Where(i => i.Category == DisplayService.DisplayCategory && i.Als == component.Number).ToList();
                         if (alsDisplays == null || alsDisplays.Count == 0)
                         {
                             _log.Error($"No display configured to use ALS {component.Number}");
