@@ -135,8 +135,7 @@ namespace App
                     {
                         data = await reader.ReadToEndAsync();
                     }
-                    _log.Debug($"\nHttp headers: [" + string.Join(", ", new string[] { 
-                        string.Join(", ", context.Request.Headers.Select(i => $"{i.Key}={i.Value}")) } ) + $"]\nData:\n{data}");
+                    _log.Debug($"\nHttp headers: [" + string.Join(", ", context.Request.Headers.Select(i => $"{i.Key}={i.Value}")) + $"]\nData:\n{data}");
                 });
 
                 app.UseMiddleware<Request>();
