@@ -44,7 +44,7 @@ public class RequestTests
         context.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes("{\"a\":1}"));
         var dev = new DevController { ControllerContext = new ControllerContext { HttpContext = context } };
 
-        ((Task)typeof(DevController).GetMethod("LogRequest").Invoke(dev, null)).Wait();
+        dev.LogRequest().Wait();
 
         Assert.Equal(context.Request.Body.Length, context.Request.Body.Position);
     }
