@@ -16,7 +16,7 @@ import threading
 import time
 import tty
 
-SOURCES = {b"P1": "Display Port", b"H1": "HDMI", b"H2": "HDMI2", b"H3": "HDM3", b"A1": "ARGB", b"F1": "DVI", b"Y1": "Failover"}
+SOURCES = {b"P1": "Display Port", b"H1": "HDMI", b"H2": "HDMI2", b"H3": "HDMI3", b"A1": "ARGB", b"F1": "DVI", b"Y1": "Failover"}
 GAMMAS = {b"5": "1.8", b"7": "2.0", b"2": "2.2", b"A": "2.4", b"C": "2.6"}
 # opcodes whose value is two bytes (two ASCII hex digits, or a source code)
 TWO_BYTE_VALUES = {0x81: "brightness", 0xE0: "backlight", 0xB4: "red", 0xB5: "green", 0xB6: "blue", 0x98: "source"}

@@ -38,14 +38,18 @@ namespace App.Services
             {
                 throw new ApplicationException($"ClientUpdate.ExePath not configured");
             }
-            if (IsRunning)
+            lock (_locker)
             {
-                throw new ApplicationException($"Client update already running");
+                if (_running)
+                {
+                    throw new ApplicationException($"Client update already running");
+                }
+                _running = true;
             }
             Process process = null;
+            AutoResetEvent outputWaitHandle = null, errorWaitHandle = null;
             try
             {
-                IsRunning = true;
                 _log.Info($"Starting client update - deployFilePath: [{deployFilePath}]");
                 MainExecService.PauseExecution(Program.Config.ClientUpdate.UpdateTimeoutSeconds);
                 process = new Process();
@@ -58,7 +62,7 @@ namespace App.Services
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.RedirectStandardError = true;
                 process.StartInfo.RedirectStandardOutput = true;
-                var outputWaitHandle = new AutoResetEvent(false);
+                outputWaitHandle = new AutoResetEvent(false);
                 var output = new StringBuilder();
                 process.OutputDataReceived += (sender, e) =>
                 {
@@ -72,7 +76,7 @@ namespace App.Services
                         output.AppendLine(e.Data);
                     }
                 };
-                var errorWaitHandle = new AutoResetEvent(false);
+                errorWaitHandle = new AutoResetEvent(false);
                 var error = new StringBuilder();
                 process.ErrorDataReceived += (sender, e) =>
                 {
@@ -101,6 +105,8 @@ namespace App.Services
                 {
                     process.Dispose();
                 }
+                outputWaitHandle?.Dispose();
+                errorWaitHandle?.Dispose();
                 if (ex is ApplicationException)
                 {
                     throw;

@@ -65,6 +65,7 @@ namespace App.Services
                             {
                                 using (var response = await client.PutAsync(url, new StringContent(data, System.Text.Encoding.UTF8, "application/json")))
                                 {
+                                    response.EnsureSuccessStatusCode();
                                     result = await response.Content.ReadAsStringAsync();
                                 }
                             }
@@ -72,6 +73,7 @@ namespace App.Services
                             {
                                 using (var response = await client.PostAsync(url, new StringContent(data, System.Text.Encoding.UTF8, "application/json")))
                                 {
+                                    response.EnsureSuccessStatusCode();
                                     result = await response.Content.ReadAsStringAsync();
                                 }
                             }

@@ -2,6 +2,7 @@ using App.Api;
 using App.Services;
 using App.Services.DeviceComp;
 using Dornerex.CM.Common.Dto;
+using System.Text;
 using Xunit;
 using static App.Api.Base.ApiBase;
 
@@ -38,6 +39,40 @@ public class ReportTests
         Assert.Equal("NORMAL", report.ETempProtection);
         Assert.Equal("HEATER OFF", report.EHaterStatus);
         Assert.True(report.EUptime >= 240);
+
+        DisplayService.ExecuteCommand(1, "98 48 33", 2);
+        try
+        {
+            Assert.Equal("HDMI3", Env.Report().DSource);
+        }
+        finally
+        {
+            DisplayService.ExecuteCommand(1, "98 48 31", 2);
+        }
+        // an endpoint that refuses the report's POST is an error, as a refused GET is
+        var refused = Assert.Throws<AggregateException>(() => WebApiService.DoHttpRequest("http://127.0.0.1:18111/report", "{}"));
+        Assert.Equal("WebApi error: Response status code does not indicate success: 404 (Not Found).", refused.InnerException.Message);
+    }
+
+    [Fact]
+    public void Report_DisplayReadTimingOut_IsTriedAgainAsConfigured()
+    {
+        // a display port that nothing answers
+        Env.Start("python3", $"-c \"import os,pty,time; m,s=pty.openpty(); os.symlink(os.ttyname(s), '{Env.Tmp}/display2'); time.sleep(60)\"", new StringBuilder());
+        Env.WaitFor(() => File.Exists($"{Env.Tmp}/display2"));
+        Program.Config.Display["2"] = new AppConfig.DisplayConfig { PortName = $"{Env.Tmp}/display2" };
+        var config = Program.Config;
+        var saved = (config.DisplayReadTimeout, config.DisplayWriteRetryCnt, config.DisplayGetCmDataRetryCnt, config.DisplayGetCmDataRetrySleep);
+        try
+        {
+            (config.DisplayReadTimeout, config.DisplayWriteRetryCnt, config.DisplayGetCmDataRetryCnt, config.DisplayGetCmDataRetrySleep) = (100, 0, 2, 0);
+            Env.Use("Display 2");
+            Assert.EndsWith("(Try count 3)", Env.Report().Errors.Single());
+        }
+        finally
+        {
+            (config.DisplayReadTimeout, config.DisplayWriteRetryCnt, config.DisplayGetCmDataRetryCnt, config.DisplayGetCmDataRetrySleep) = saved;
+        }
     }
 
     [Fact]

@@ -24,7 +24,7 @@ namespace App.Services.DeviceComp
         public const string DisplayPortSource = "Display Port";
         public const string DisplayHdmiSource = "HDMI";
         public const string DisplayHdmi2Source = "HDMI2";
-        public const string DisplayHdmi3Source = "HDM3";
+        public const string DisplayHdmi3Source = "HDMI3";
         public const string DisplayArgbSource = "ARGB";
         public const string DisplayDviSource = "DVI";
         public const string DisplayFailoverSource = "Failover";
@@ -61,7 +61,7 @@ namespace App.Services.DeviceComp
                             tryCount++;
                             dataFetched = ReadCmData(dto, displayConfig, component);
                         }
-                        catch (TimeoutException ex)
+                        catch (ApplicationException ex) when (ex.InnerException is TimeoutException)
                         {
                             _log.Warn($"GetCmData - Display - Try {tryCount} - TimeoutException: {ex.Message}", ex);
                             if (tryCount >= 1 + Program.Config.DisplayGetCmDataRetryCnt)
@@ -1192,7 +1192,7 @@ namespace App.Services.DeviceComp
                     _log.Warn($"DisplayWrite [{hex}] try {tryCount} Exception: {e.Message}");
                 }
             } while (tryCount <= Program.Config.DisplayWriteRetryCnt);
-            throw new ApplicationException($"DisplayWrite failed (try count {tryCount}), last error: {ex.Message}");
+            throw new ApplicationException($"DisplayWrite failed (try count {tryCount}), last error: {ex.Message}", ex);
         }
 
         /// <summary>
